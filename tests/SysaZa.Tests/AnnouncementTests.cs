@@ -1,0 +1,24 @@
+using System.IO;
+using System.Net;
+using Xunit;
+
+namespace SysaZa.Tests
+{
+public sealed class AnnouncementTests
+{
+    [Fact]
+    public void DownloadPageRefusesAnErrorStatusOrAnOversizedPage()
+    {
+        using (var server = new LocalServer(context =>
+        {
+            if (context.Request.Url.AbsolutePath.StartsWith("/moved/")) context.Response.RedirectLocation = "/launcher/left.html";
+            LocalServer.Send(context, context.Request.Url.AbsolutePath.StartsWith("/moved/") ? 302 : context.Request.Url.AbsolutePath.StartsWith("/big/") ? 200 : 404, new string('x', 256 * 1024 + 1));
+        }))
+        {
+            Assert.Equal("公告不可用", Assert.Throws<IOException>(() => AnnouncementPane.DownloadPage(server.Root + "/moved", true)).Message);
+            Assert.Equal("公告过长", Assert.Throws<IOException>(() => AnnouncementPane.DownloadPage(server.Root + "/big/", false)).Message);
+            Assert.Throws<WebException>(() => AnnouncementPane.DownloadPage(server.Root, true));
+        }
+    }
+}
+}
