@@ -11,8 +11,10 @@ public sealed class AnnouncementTests
     {
         using (var server = new LocalServer(context =>
         {
-            if (context.Request.Url.AbsolutePath.StartsWith("/moved/")) context.Response.RedirectLocation = "/launcher/left.html";
-            LocalServer.Send(context, context.Request.Url.AbsolutePath.StartsWith("/moved/") ? 302 : context.Request.Url.AbsolutePath.StartsWith("/big/") ? 200 : 404, new string('x', 256 * 1024 + 1));
+            var path = context.Request.Url.AbsolutePath;
+            var status = path.StartsWith("/moved/") ? 302 : path.StartsWith("/big/") ? 200 : 404;
+            if (status == 302) context.Response.RedirectLocation = "/launcher/left.html";
+            LocalServer.Send(context, status, new string('x', 256 * 1024 + 1));
         }))
         {
             Assert.Equal("公告不可用", Assert.Throws<IOException>(() => AnnouncementPane.DownloadPage(server.Root + "/moved", true)).Message);
