@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -80,6 +81,34 @@ public sealed class WindowTests
             Assert.Equal("正在停止更新…", Status(window)[0]);
             Fixture.Pump(() => window.IsDisposed);
             Assert.True(window.IsDisposed);
+        }
+    }
+
+    /// <summary>
+    /// With the real pointer (xdotool), presses at y px below the window's top, moves by (30, 20)
+    /// and releases, while the window handles the press; then lets the window see where it is.
+    /// </summary>
+    private static void Drag(Form window, int y)
+    {
+        var from = window.PointToScreen(new Point(100, y));
+        var moves = string.Format("mousemove {0} {1} mousedown 1 sleep 0.3 mousemove {2} {3} sleep 0.3 mouseup 1", from.X, from.Y, from.X + 30, from.Y + 20);
+        using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", moves) { UseShellExecute = false }))
+            Fixture.Pump(() => xdotool.HasExited);
+        var settle = Stopwatch.StartNew();
+        Fixture.Pump(() => settle.ElapsedMilliseconds > 500);
+    }
+
+    [Fact]
+    public void OnlyTheTopStripDragsTheWindow()
+    {
+        using (var server = RefusingServer())
+        using (var window = Open(server, Fixture.Folder()))
+        {
+            var start = window.Location;
+            Drag(window, 10);
+            Assert.Equal(start + new Size(30, 20), window.Location);
+            Drag(window, 40);
+            Assert.Equal(start + new Size(30, 20), window.Location);
         }
     }
 
