@@ -124,9 +124,10 @@ internal sealed class ClassicOptions : Form
     internal static string ReadSetting(string file, string key, string fallback)
     {
         if (!File.Exists(file)) return fallback;
-        // Matches the first line in the file starting with the key, in any section and ignoring
-        // case; the value runs to the end of the line and is trimmed.
-        var match = Regex.Match(File.ReadAllText(file), @"(?im)^" + Regex.Escape(key) + @"\s*=\s*([^\r\n]*)");
+        // Matches the first line starting with the key, ignoring case, in the [Patch_Option]
+        // section that WriteSettings writes; the value runs to the end of the line and is trimmed.
+        var section = Regex.Match(File.ReadAllText(file), @"(?ims)^(?:\uFEFF)?\[Patch_Option\][^\r\n]*\r?\n.*?(?=^\[|\z)");
+        var match = Regex.Match(section.Value, @"(?im)^" + Regex.Escape(key) + @"\s*=\s*([^\r\n]*)");
         return match.Success ? match.Groups[1].Value.Trim() : fallback;
     }
     internal static void WriteSettings(string file, string width, string height, string windowed)

@@ -118,7 +118,7 @@ public sealed class WindowTests
         var folder = Fixture.Folder();
         var ini = Path.Combine(folder, "ini", "COption.ini");
         Directory.CreateDirectory(Path.GetDirectoryName(ini));
-        File.WriteAllText(ini, "[Game]\r\nName=x\r\n[Patch_Option]\r\nWidth=1600\r\nHeight=900\r\nWindowed=0\r\n");
+        File.WriteAllText(ini, "[Game]\r\nName=x\r\nWidth=800\r\n[Patch_Option]\r\nWidth=1600\r\nHeight=900\r\nWindowed=0\r\n");
         using (var options = new ClassicOptions(folder, true))
         {
             options.Show();
@@ -129,7 +129,7 @@ public sealed class WindowTests
             Find(options, "保存").PerformClick();
             Assert.Equal(DialogResult.OK, options.DialogResult);
         }
-        Assert.Equal("[Game]\r\nName=x\r\n[Patch_Option]\r\nWidth=1920\r\nHeight=1080\r\nWindowed=1\r\n", File.ReadAllText(ini));
+        Assert.Equal("[Game]\r\nName=x\r\nWidth=800\r\n[Patch_Option]\r\nWidth=1920\r\nHeight=1080\r\nWindowed=1\r\n", File.ReadAllText(ini));
     }
 
     /// <summary>
