@@ -14,6 +14,9 @@ namespace SysaZa
 {
 internal sealed class ClassicOptions : Form
 {
+    // The [Patch_Option] section, read and written here, runs from its header line up to the next
+    // line starting with "[" or the end of the text; a header preceded by a BOM character still matches.
+    private const string PatchOptionSection = @"(?ims)^(?:\uFEFF)?\[Patch_Option\][^\r\n]*\r?\n.*?(?=^\[|\z)";
     private readonly Bitmap skin;
     private readonly ComboBox resolution = new ComboBox();
     private readonly ComboBox mode = new ComboBox();
@@ -126,7 +129,7 @@ internal sealed class ClassicOptions : Form
         if (!File.Exists(file)) return fallback;
         // Matches the first line starting with the key, ignoring case, in the [Patch_Option]
         // section that WriteSettings writes; the value runs to the end of the line and is trimmed.
-        var section = Regex.Match(File.ReadAllText(file), @"(?ims)^(?:\uFEFF)?\[Patch_Option\][^\r\n]*\r?\n.*?(?=^\[|\z)");
+        var section = Regex.Match(File.ReadAllText(file), PatchOptionSection);
         var match = Regex.Match(section.Value, @"(?im)^" + Regex.Escape(key) + @"\s*=\s*([^\r\n]*)");
         return match.Success ? match.Groups[1].Value.Trim() : fallback;
     }
@@ -151,9 +154,7 @@ internal sealed class ClassicOptions : Form
         }
         var text = encoding.GetString(original);
         var updated = text;
-        // The section runs from its header line up to the next line starting with "[" or the end
-        // of the text; a header preceded by a BOM character still matches.
-        var section = Regex.Match(text, @"(?ims)^(?:\uFEFF)?\[Patch_Option\][^\r\n]*\r?\n.*?(?=^\[|\z)");
+        var section = Regex.Match(text, PatchOptionSection);
         if (!section.Success) throw new IOException("缺少个人画面设置节，未写入配置。");
         var body = section.Value;
         string[] keys = { "Width", "Height", "Windowed" };
