@@ -10,7 +10,6 @@ namespace SysaZa
 {
     internal static class Program
     {
-        private static Action<string, long, long> noProgress;
         [STAThread]
         private static int Main(string[] args) {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -22,8 +21,8 @@ namespace SysaZa
                 if (args.Length>=5 && args[0]=="--verify-only"){using(var d=new Downloader(args[1],args[2],args[3],delegate(string r,long g,long n){},null))Downloader.Atomic(args[4],d.Json.Serialize(d.Run(Array.IndexOf(args,"--repair")>=0)));return 0;}{string c;using(Stream resource=typeof(Program).Assembly.GetManifestResourceStream("player-config.json"))using(var reader=new StreamReader(resource,Encoding.UTF8))c=reader.ReadToEnd();
                 var cfg=new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object>>(c);
                 bool local = args.Length>0 && args[0]=="--local-launch"; if(args.Length>0 && !local)throw new ArgumentException("未知启动参数。");
-                string root = local ? Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory) : null; string server = null; int i = local?1:0;
-                while(local && i<args.Length && (args[i]=="--update-server"||args[i]=="--test-server")){string k=args[i++]; if(i==args.Length)throw new ArgumentException("缺少测试地址。");string v=args[i++]; if(k=="--update-server")cfg["server"]=Downloader.TestUpdateServer(v);else server=Downloader.TestGameServer(v);} string[] rest=new string[local?args.Length-i:0]; if(local)Array.Copy(args,i,rest,0,rest.Length);
+                string root = local ? Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory) : null; string gameServer = null; int i = local?1:0;
+                while(local && i<args.Length && (args[i]=="--update-server"||args[i]=="--test-server")){string k=args[i++]; if(i==args.Length)throw new ArgumentException("缺少测试地址。");string v=args[i++]; if(k=="--update-server")cfg["server"]=Downloader.TestUpdateServer(v);else gameServer=Downloader.TestGameServer(v);} string[] rest=new string[local?args.Length-i:0]; if(local)Array.Copy(args,i,rest,0,rest.Length);
                 // The path is upper-cased and the trailing separator trimmed so that differently
                 // cased or slash-terminated spellings of one folder map to the same mutex name.
                 string scope = System.IO.Path.GetFullPath(root ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant();
@@ -32,7 +31,7 @@ namespace SysaZa
                 using (var digest = System.Security.Cryptography.SHA256.Create()) scope = BitConverter.ToString(digest.ComputeHash(Encoding.UTF8.GetBytes(scope))).Replace("-","");
                 // One mutex per install folder in the session namespace; a second launcher on the
                 // same folder fails instead of racing the first one's update.
-                bool created; using(var mutex=new Mutex(true,"Local\\ACSecureClient51-"+scope,out created)){if(!created)throw new IOException("此客户端的更新或游戏会话已经打开。");try{Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new DownloadWindow(Convert.ToString(cfg["server"]),Convert.ToString(cfg["channel"]),root,rest,server));}finally{mutex.ReleaseMutex();}}return 0;}
+                bool created; using(var mutex=new Mutex(true,"Local\\ACSecureClient51-"+scope,out created)){if(!created)throw new IOException("此客户端的更新或游戏会话已经打开。");try{Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new DownloadWindow(Convert.ToString(cfg["server"]),Convert.ToString(cfg["channel"]),root,rest,gameServer));}finally{mutex.ReleaseMutex();}}return 0;}
             }
             catch(Exception e)
             {
