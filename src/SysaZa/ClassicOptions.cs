@@ -153,7 +153,7 @@ internal sealed class ClassicOptions : Form
             catch { encoding = Encoding.GetEncoding(936); }
         }
         var text = encoding.GetString(original);
-        var updated = text;
+        var originalText = text;
         var section = Regex.Match(text, PatchOptionSection);
         if (!section.Success) throw new IOException("缺少个人画面设置节，未写入配置。");
         var body = section.Value;
@@ -171,7 +171,7 @@ internal sealed class ClassicOptions : Form
         // characters and line endings.
         text = text.Substring(0, section.Index) + body + text.Substring(section.Index + section.Length);
         // When nothing changed the file is not rewritten at all.
-        if (text == updated) return;
+        if (text == originalText) return;
         var temp = configFile + ".launcher-" + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
