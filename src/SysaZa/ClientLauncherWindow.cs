@@ -317,17 +317,17 @@ namespace SysaZa {
 
 		void ShowOptions () {
 			if (running || gameRunning) return;
-			using (ClassicOptions options = new ClassicOptions (target, fixedInstallation)) {
-				DialogResult result = options.ShowDialog (this);
+			using (ClassicOptions dialog = new ClassicOptions (target, fixedInstallation)) {
+				DialogResult result = dialog.ShowDialog (this);
 				// A new folder invalidates the verified session, so it is dropped and a normal
 				// check restarts. Announcement panes keep logging under the folder they were built
 				// with.
-				if (result == DialogResult.OK && options.SelectedFolder != target) {
-					target = options.SelectedFolder;
+				if (result == DialogResult.OK && dialog.SelectedFolder != target) {
+					target = dialog.SelectedFolder;
 					ready = false;
 					if (worker != null) { worker.Dispose (); worker = null; }
 					Begin (false);
-				} else if (options.RepairRequested) Begin (true);
+				} else if (dialog.RepairRequested) Begin (true);
 			}
 		}
 		protected override void Dispose (bool disposing) {
